@@ -1,0 +1,25 @@
+using Microsoft.Extensions.Logging;
+using PttVox.Audio;
+using PttVox.Client.Platforms.Windows;
+using System.Globalization;
+
+namespace PttVox.Client;
+
+public static class MauiProgram
+{
+    public static MauiApp CreateMauiApp()
+    {
+        var invariant = CultureInfo.GetCultureInfo("en-US");
+        CultureInfo.DefaultThreadCurrentCulture = invariant;
+        CultureInfo.DefaultThreadCurrentUICulture = invariant;
+
+        var builder = MauiApp.CreateBuilder();
+        builder.UseMauiApp<App>();
+
+        builder.Services.AddSingleton<IAudioDevice, WindowsAudioDevice>();
+        builder.Services.AddSingleton<VoiceAudio>();
+        builder.Services.AddSingleton<SessionController>();
+
+        return builder.Build();
+    }
+}
