@@ -23,7 +23,7 @@ public static class VoiceCodec
     {
         var encoder = OpusCodecFactory.CreateEncoder(
             SampleRate,
-            channels: 1,
+            numChannels: 1,
             Concentus.Enums.OpusApplication.OPUS_APPLICATION_VOIP);
         encoder.Bitrate = Math.Clamp(bitrate, 16000, 24000);
         encoder.Complexity = 5;
@@ -35,7 +35,7 @@ public static class VoiceCodec
     }
 
     public static IOpusDecoder CreateDecoder() =>
-        OpusCodecFactory.CreateDecoder(SampleRate, channels: 1);
+        OpusCodecFactory.CreateDecoder(SampleRate, numChannels: 1);
 }
 
 public interface IAudioDevice
