@@ -392,7 +392,7 @@ internal sealed class MainViewPage : ContentPage
         var reason = choice switch
         {
             "Harassment" => (ReportReason?)ReportReason.Harassment,
-            "Disruptive behavior" => ReportReason.DisruptiveContent,
+            "Disruptive behavior" => ReportReason.Disruptive,
             "Other" => ReportReason.Other,
             _ => null
         };
@@ -422,7 +422,7 @@ internal sealed class MainViewPage : ContentPage
     private void Render()
     {
         var view = _session.View;
-        var offline = view.Connection is ConnectionPhase.Offline or ConnectionPhase.Error;
+        var offline = view.Connection is ConnectionPhase.Disconnected or ConnectionPhase.Error;
         var statusColor = view.Connection == ConnectionPhase.Connected ? PttVoxTheme.Accent :
             view.Connection is ConnectionPhase.Connecting or ConnectionPhase.Reconnecting or ConnectionPhase.Error ? PttVoxTheme.Amber : PttVoxTheme.Muted;
         _status.Update(view.Connection == ConnectionPhase.Error ? "Connection error" : view.Connection.ToString(), statusColor);

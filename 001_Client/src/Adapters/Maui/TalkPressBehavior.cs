@@ -96,5 +96,16 @@ public static partial class TalkPressBehavior
         }
 
         private void LostFocus(object _, Microsoft.UI.Xaml.RoutedEventArgs __) => Cancel();
+
+        // Ends a press that is still held: the pointer capture is let go and the talk released.
+        private void Cancel()
+        {
+            if (pointerId is null && !spaceHeld)
+                return;
+            pointerId = null;
+            spaceHeld = false;
+            native?.ReleasePointerCaptures();
+            release();
+        }
     }
 }
