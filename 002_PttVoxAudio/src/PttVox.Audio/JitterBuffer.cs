@@ -27,6 +27,7 @@ internal sealed class JitterBuffer
         if (packets.Count > MaximumFrames)
         {
             packets.Remove(packets.First().Key);
+            if (next >= 0) next = packets.First().Key;
         }
 
         return true;
