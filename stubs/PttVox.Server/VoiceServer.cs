@@ -1,5 +1,5 @@
-// Stand-in for the PttVox voice server, which is not part of this product: the SignalR hub of
-// ../shared/DESIGN.md ("Hub protocol") at VoiceProtocol.Endpoint, for runs and tests here.
+// Stand-in for the PttVox voice server, which is not part of this product: the SignalR hub that
+// VoiceProtocol and the Contracts' messages describe, at VoiceProtocol.Endpoint, for runs and tests here.
 using PttVox.Contracts;
 
 namespace PttVox.Server;
@@ -19,6 +19,9 @@ public static class VoiceServer
         builder.Services.AddHostedService(services => services.GetRequiredService<VoiceState>());
         var app = builder.Build();
         app.MapHub<VoiceHub>(VoiceProtocol.Endpoint);
+        // Registered after MapHub, so it runs before SignalR closes the connections on ApplicationStopping.
+        var state = app.Services.GetRequiredService<VoiceState>();
+        app.Lifetime.ApplicationStopping.Register(() => state.EndSessionsAsync().GetAwaiter().GetResult());
         return app;
     }
 }

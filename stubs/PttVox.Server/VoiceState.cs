@@ -8,7 +8,7 @@ namespace PttVox.Server;
 
 public sealed class VoiceState(
     IHubContext<VoiceHub> hub, VoiceServerOptions options, ILogger<VoiceState> log)
-    : BackgroundService, IHostedLifecycleService
+    : BackgroundService
 {
     private const int Generation = 1;
     private const int ChunkRows = 256;
@@ -186,18 +186,12 @@ public sealed class VoiceState(
         await pump;
     }
 
-    // Runs before SignalR closes the connections on ApplicationStopping; the pause lets the pushes reach them.
-    public async Task StoppingAsync(CancellationToken cancellationToken)
+    // Tells every client the session ended, before SignalR closes the connections; the pause lets the pushes reach them.
+    public async Task EndSessionsAsync()
     {
-        await hub.Clients.All.SendAsync("Ended", Wire.Encode(new SessionEnded(ProtocolStatus.Disconnected)), cancellationToken);
-        await Task.Delay(250, cancellationToken);
+        await hub.Clients.All.SendAsync("Ended", Wire.Encode(new SessionEnded(ProtocolStatus.Disconnected)));
+        await Task.Delay(250);
     }
-
-    public Task StartingAsync(CancellationToken cancellationToken) => Task.CompletedTask;
-
-    public Task StartedAsync(CancellationToken cancellationToken) => Task.CompletedTask;
-
-    public Task StoppedAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 
     private Lease? HeldLease(string connection, Guid leaseId) =>
         _leases.Values.FirstOrDefault(lease => lease.Id == leaseId && lease.Holder.Connection == connection);

@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using PttVox.Audio;
 using PttVox.Client;
 using PttVox.Contracts;
@@ -51,10 +52,12 @@ public sealed class SessionControllerTests : IAsyncLifetime
         Assert.Equal(ConnectionPhase.Error, unreachable.View.Connection);
         Assert.StartsWith("Could not connect", unreachable.View.Message);
 
+        // Stopped as Ctrl+C or SIGTERM stops it: ApplicationStopping on a thread of its own, then the host's stop.
         var client = await ConnectedAsync("b", 3);
-        await _server!.StopAsync();
+        new Thread(_server!.Lifetime.StopApplication).Start();
         await Until(() => client.View.Connection == ConnectionPhase.Error);
         Assert.Equal("The server ended the session.", client.View.Message);
+        await _server.WaitForShutdownAsync();
     }
 
     [Fact]
