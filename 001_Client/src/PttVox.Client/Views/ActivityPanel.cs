@@ -35,7 +35,7 @@ internal sealed class ActivityPanel : ContentView
     private bool _pinching;
     private bool _joinedListSelection;
     private bool _renderScheduled;
-    private int _pinchSpan;
+    private double _pinchSpan;
     private double _pinchFocus;
     private Grid _cards;
     private Border _directory;
@@ -235,10 +235,10 @@ internal sealed class ActivityPanel : ContentView
                     _pinchFocus = _first + Math.Clamp(args.ScaleOrigin.X, 0, 1) * Span;
                     break;
                 case GestureStatus.Running when _pinching && args.Scale > 0:
-                    _pinchSpan = Math.Clamp((int)Math.Round(_pinchSpan / args.Scale), MinimumSpan, 10000);
+                    _pinchSpan = Math.Clamp(_pinchSpan / args.Scale, MinimumSpan, 10000);
                     SetRangeFromSpan(
                         (int)Math.Round(_pinchFocus - _pinchSpan * Math.Clamp(args.ScaleOrigin.X, 0, 1)),
-                        _pinchSpan);
+                        (int)Math.Round(_pinchSpan));
                     break;
                 case GestureStatus.Completed or GestureStatus.Canceled:
                     _pinching = false;
