@@ -9,9 +9,9 @@ public static class MauiProgram
 {
     public static MauiApp CreateMauiApp()
     {
-        var invariant = CultureInfo.GetCultureInfo("en-US");
-        CultureInfo.DefaultThreadCurrentCulture = invariant;
-        CultureInfo.DefaultThreadCurrentUICulture = invariant;
+        var culture = CultureInfo.GetCultureInfo("en-US");
+        CultureInfo.DefaultThreadCurrentCulture = culture;
+        CultureInfo.DefaultThreadCurrentUICulture = culture;
 
         var builder = MauiApp.CreateBuilder();
         builder.UseMauiApp<App>();

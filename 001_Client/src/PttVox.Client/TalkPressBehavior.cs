@@ -42,13 +42,13 @@ public static partial class TalkPressBehavior
 
             native = button.Handler?.PlatformView as Microsoft.UI.Xaml.Controls.Button;
             if (native is null) return;
-            const bool handledTunnel = true;
-            native.AddHandler(Microsoft.UI.Xaml.UIElement.PointerPressedEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler(PointerDown), handledTunnel);
-            native.AddHandler(Microsoft.UI.Xaml.UIElement.PointerReleasedEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler(PointerEnd), handledTunnel);
-            native.AddHandler(Microsoft.UI.Xaml.UIElement.PointerCanceledEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler(PointerEnd), handledTunnel);
-            native.AddHandler(Microsoft.UI.Xaml.UIElement.PointerCaptureLostEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler(PointerEnd), handledTunnel);
-            native.AddHandler(Microsoft.UI.Xaml.UIElement.KeyDownEvent, new Microsoft.UI.Xaml.Input.KeyEventHandler(KeyDown), handledTunnel);
-            native.AddHandler(Microsoft.UI.Xaml.UIElement.KeyUpEvent, new Microsoft.UI.Xaml.Input.KeyEventHandler(KeyUp), handledTunnel);
+            const bool handledEventsToo = true;
+            native.AddHandler(Microsoft.UI.Xaml.UIElement.PointerPressedEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler(PointerDown), handledEventsToo);
+            native.AddHandler(Microsoft.UI.Xaml.UIElement.PointerReleasedEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler(PointerEnd), handledEventsToo);
+            native.AddHandler(Microsoft.UI.Xaml.UIElement.PointerCanceledEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler(PointerEnd), handledEventsToo);
+            native.AddHandler(Microsoft.UI.Xaml.UIElement.PointerCaptureLostEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler(PointerEnd), handledEventsToo);
+            native.AddHandler(Microsoft.UI.Xaml.UIElement.KeyDownEvent, new Microsoft.UI.Xaml.Input.KeyEventHandler(KeyDown), handledEventsToo);
+            native.AddHandler(Microsoft.UI.Xaml.UIElement.KeyUpEvent, new Microsoft.UI.Xaml.Input.KeyEventHandler(KeyUp), handledEventsToo);
             native.LostFocus += LostFocus;
         }
 

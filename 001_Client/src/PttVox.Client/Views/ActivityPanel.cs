@@ -529,8 +529,8 @@ internal sealed class ActivityPanel : ContentView
             canvas.DrawLine(left, plotHeight, left + plotWidth, plotHeight);
 
             var buckets = Math.Clamp((int)plotWidth / 4, 1, _panel.Span);
-            var live = new int[buckets];
-            var recentLive = new bool[buckets];
+            var recent = new int[buckets];
+            var live = new bool[buckets];
             bool hasActivity = false;
             foreach (var row in _panel._rows)
             {
@@ -539,8 +539,8 @@ internal sealed class ActivityPanel : ContentView
                     continue;
                 }
                 var bucket = (row.ChannelId - _panel._first) * buckets / _panel.Span;
-                live[bucket] = Math.Max(live[bucket], row.Recent);
-                recentLive[bucket] |= row.Live;
+                recent[bucket] = Math.Max(recent[bucket], row.Recent);
+                live[bucket] |= row.Live;
                 hasActivity |= row.Live || row.Recent > 0;
             }
             var bucketWidth = plotWidth / buckets;
@@ -556,14 +556,14 @@ internal sealed class ActivityPanel : ContentView
             for (var i = 0; i < buckets; i++)
             {
                 var centerX = left + (i + 0.5f) * bucketWidth;
-                if (live[i] > 0)
+                if (recent[i] > 0)
                 {
                     canvas.FillColor = RecentSignal;
-                    var height = live[i] * graphHeight * 0.19f;
+                    var height = recent[i] * graphHeight * 0.19f;
                     var width = Math.Clamp(bucketWidth * 0.48f, 2.5f, 12);
                     canvas.FillRoundedRectangle(centerX - width / 2, plotHeight - height, width, height, 1.5f);
                 }
-                if (recentLive[i])
+                if (live[i])
                 {
                     canvas.StrokeColor = PttVoxTheme.Accent;
                     canvas.StrokeSize = 1.5f;
