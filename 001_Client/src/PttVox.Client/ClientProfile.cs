@@ -1,11 +1,12 @@
 using Microsoft.Maui.Storage;
+using PttVox.Contracts;
 namespace PttVox.Client;
 
 internal sealed record ClientProfile(Uri Server)
 {
     public const string DefaultServerUrl = "https://voice.example/pttvox";
     private const string EndpointPreference = "pttvox.endpoint";
-    public Uri HubUri => new(Server.AbsoluteUri.TrimEnd('/') + "/voice", UriKind.Absolute);
+    public Uri HubUri => new(Server.AbsoluteUri.TrimEnd('/') + VoiceProtocol.Endpoint, UriKind.Absolute);
 
     public static bool TryCreate(string? server, out ClientProfile? profile, out string error)
     {

@@ -184,11 +184,11 @@ internal sealed class ConfigurationPage : ContentPage
             Preferences.Default.Set(PlaybackVolumePreference, args.NewValue);
         };
 
-        var storedGain = Math.Clamp(Preferences.Default.Get(MicrophoneGainPreference, 1.0), 0, 2);
+        var storedGain = Math.Clamp(Preferences.Default.Get(MicrophoneGainPreference, 1.0), 0, VoiceAudio.MaximumGain);
         _session.Audio.MicrophoneGain = storedGain;
         var microphoneValue = ValueLabel();
         microphoneValue.Text = $"{storedGain:P0}";
-        var microphone = LevelSlider("Microphone gain", 2, storedGain);
+        var microphone = LevelSlider("Microphone gain", VoiceAudio.MaximumGain, storedGain);
         microphone.ValueChanged += (_, args) =>
         {
             _session.Audio.MicrophoneGain = args.NewValue;
@@ -295,7 +295,7 @@ internal sealed class ConfigurationPage : ContentPage
     {
         var label = PttVoxTheme.Label(string.Empty, 13, PttVoxTheme.Accent, true);
         label.MinimumWidthRequest = 36;
-        label.FontFamily = "Consolas";
+        label.FontFamily = PttVoxTheme.NumericFont;
         label.HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Center;
         return label;
     }

@@ -267,7 +267,7 @@ internal sealed class MainViewPage : ContentPage
         SemanticProperties.SetHeadingLevel(heading, SemanticHeadingLevel.Level2);
         header.Add(heading, 0, 0);
         header.Add(_channelState, 1, 0);
-        _channelNumber.FontFamily = "Consolas";
+        _channelNumber.FontFamily = PttVoxTheme.NumericFont;
         _channelNumber.LineBreakMode = LineBreakMode.NoWrap;
         _listenerCount.HorizontalTextAlignment = TextAlignment.End;
         var status = PttVoxTheme.Grid([GridLength.Auto, GridLength.Star]);
@@ -278,7 +278,7 @@ internal sealed class MainViewPage : ContentPage
         tune.Clicked += async (_, _) => await JoinFromFieldAsync();
         _channel.HorizontalTextAlignment = TextAlignment.Center;
         _channel.ReturnType = ReturnType.Go;
-        _channel.FontFamily = "Consolas";
+        _channel.FontFamily = PttVoxTheme.NumericFont;
         var field = PttVoxTheme.FieldSurface(_channel);
         _previous.FontSize = _next.FontSize = 25;
         _previous.WidthRequest = _next.WidthRequest = 48;
@@ -444,7 +444,7 @@ internal sealed class MainViewPage : ContentPage
             SemanticProperties.SetDescription(_channelNumber, $"Channel {displayedChannel}");
         }
         _previous.IsEnabled = view.DesiredChannel > 1;
-        _next.IsEnabled = view.DesiredChannel < 10000;
+        _next.IsEnabled = view.DesiredChannel < VoiceProtocol.MaxChannel;
         _previous.TextColor = _previous.IsEnabled ? PttVoxTheme.Text : PttVoxTheme.Muted.WithAlpha(0.5f);
         _next.TextColor = _next.IsEnabled ? PttVoxTheme.Text : PttVoxTheme.Muted.WithAlpha(0.5f);
 

@@ -11,7 +11,6 @@ public sealed class VoiceAudio {
     private const double MinimumReceiveDecibels = -60;
     private const double ReceiveDecayPerSecond = 72;
     private const int ReceiveHoldMilliseconds = 240;
-    private const int OpusPayloadMaxBytes = 400;
     private readonly IAudioDevice device;
     private readonly object gate = new();
     private readonly SemaphoreSlim deviceAccess = new(1, 1);
@@ -97,7 +96,7 @@ public sealed class VoiceAudio {
     public void QueuePlayback(Guid transmissionId, long sequence, byte[] payload) {
         if (transmissionId == Guid.Empty
             || sequence is < 0 or long.MaxValue
-            || payload.Length is < 1 or > OpusPayloadMaxBytes
+            || payload.Length is < 1 or > VoiceCodec.MaximumPacketSize
             || !device.CanPlay) return;
         lock (gate) {
             // Disabling listen must stop incoming audio immediately, even while Talk is active.
@@ -147,10 +146,10 @@ public sealed class VoiceAudio {
             await using var input = await OpenInputAsync(cancellationToken).ConfigureAwait(false);
             var nativeSamples = SamplesPerFrame(input.SampleRate);
             var nativePcm = new short[nativeSamples];
-            var opusPcm = nativeSamples == 960
-                ? nativePcm : new short[960];
+            var opusPcm = nativeSamples == VoiceCodec.FrameSamples
+                ? nativePcm : new short[VoiceCodec.FrameSamples];
             var converter = new PcmRateConverter();
-            var buffer = new byte[OpusPayloadMaxBytes];
+            var buffer = new byte[VoiceCodec.MaximumPacketSize];
             run.Opened.TrySetResult();
 
             while (true) {
@@ -170,7 +169,7 @@ public sealed class VoiceAudio {
                 ApplyPcmGain(opusPcm, MicrophoneGain);
                 var length = encoder.Encode(
                     opusPcm,
-                    960,
+                    VoiceCodec.FrameSamples,
                     buffer,
                     buffer.Length);
                 cancellationToken.ThrowIfCancellationRequested();
@@ -295,13 +294,12 @@ public sealed class VoiceAudio {
         // Pace by wall-clock deadlines. Awaiting Task.Delay alone drifts
         // a few percent under load and keeps slow jitter.
         var decoder = VoiceCodec.CreateDecoder();
-        var pcm = new short[960];
+        var pcm = new short[VoiceCodec.FrameSamples];
         var nativeSamples = SamplesPerFrame(output.SampleRate);
         var nativePcm = nativeSamples == pcm.Length ? pcm : new short[nativeSamples];
         var resampler = new PcmRateConverter();
         var nextDeliveryTicks = Stopwatch.GetTimestamp();
-        var frameTicks = Stopwatch.Frequency
-            * 20 / 1000;
+        var frameTicks = Stopwatch.Frequency * VoiceCodec.FrameMilliseconds / 1000;
         while (true) {
             cancellationToken.ThrowIfCancellationRequested();
             byte[]? packet;

@@ -28,7 +28,7 @@ internal sealed class ActivityPanel : ContentView
     private readonly Button _joinSelection;
     private readonly SpectrumDrawable _drawable;
     private IReadOnlyList<ActivityRow> _rows = [];
-    private int _first = 1, _last = 10000, _selected;
+    private int _first = 1, _last = VoiceProtocol.MaxChannel, _selected;
     private int _dragFirst;
     private float? _dragStart;
     private bool _moved;
@@ -69,7 +69,7 @@ internal sealed class ActivityPanel : ContentView
         var header = PttVoxTheme.Grid([GridLength.Star, GridLength.Auto]);
         header.Add(new VerticalStackLayout { Spacing = 2, Children = { title, _status } }, 0, 0);
         var fullRange = PttVoxTheme.Button("Full range");
-        fullRange.Clicked += (_, _) => SetRange(MinimumSpan, 10000);
+        fullRange.Clicked += (_, _) => SetRange(MinimumSpan, VoiceProtocol.MaxChannel);
         header.Add(fullRange, 1, 0);
         var navigation = PttVoxTheme.Grid([GridLength.Star, GridLength.Star, GridLength.Star, GridLength.Star]);
         void AddNavigationButton(string text, string label, int column, Action action)
@@ -235,7 +235,7 @@ internal sealed class ActivityPanel : ContentView
                     _pinchFocus = _first + Math.Clamp(args.ScaleOrigin.X, 0, 1) * Span;
                     break;
                 case GestureStatus.Running when _pinching && args.Scale > 0:
-                    _pinchSpan = Math.Clamp(_pinchSpan / args.Scale, MinimumSpan, 10000);
+                    _pinchSpan = Math.Clamp(_pinchSpan / args.Scale, MinimumSpan, VoiceProtocol.MaxChannel);
                     SetRangeFromSpan(
                         (int)Math.Round(_pinchFocus - _pinchSpan * Math.Clamp(args.ScaleOrigin.X, 0, 1)),
                         (int)Math.Round(_pinchSpan));
@@ -274,7 +274,7 @@ internal sealed class ActivityPanel : ContentView
             _session.Changed -= QueueRender;
             _session.Activity.Changed -= QueueRender;
         };
-        SetRange(MinimumSpan, 10000);
+        SetRange(MinimumSpan, VoiceProtocol.MaxChannel);
         Render();
     }
 
@@ -358,7 +358,7 @@ internal sealed class ActivityPanel : ContentView
 
     private async Task JoinSelectionAsync(int channel)
     {
-        if (_joinedListSelection || channel < 1 || channel > 10000)
+        if (_joinedListSelection || channel < 1 || channel > VoiceProtocol.MaxChannel)
         {
             return;
         }
@@ -378,13 +378,13 @@ internal sealed class ActivityPanel : ContentView
     {
         if (int.TryParse(_rangeStart.Text, NumberStyles.None, CultureInfo.InvariantCulture, out var first) &&
             int.TryParse(_rangeEnd.Text, NumberStyles.None, CultureInfo.InvariantCulture, out var last) &&
-            first is >= MinimumSpan and <= 10000 && first <= last && last is <= 10000)
+            first is >= MinimumSpan and <= VoiceProtocol.MaxChannel && first <= last && last is <= VoiceProtocol.MaxChannel)
         {
             SetRange(first, last);
         }
         else
         {
-            _rangeMessage.Text = $"Enter an ordered range from {MinimumSpan} to {10000}.";
+            _rangeMessage.Text = $"Enter an ordered range from {MinimumSpan} to {VoiceProtocol.MaxChannel}.";
             _rangeMessage.IsVisible = true;
         }
     }
@@ -401,7 +401,7 @@ internal sealed class ActivityPanel : ContentView
 
     private void SetRangeFromSpan(int first, int span)
     {
-        first = Math.Clamp(first, MinimumSpan, 10000 - span + MinimumSpan);
+        first = Math.Clamp(first, MinimumSpan, VoiceProtocol.MaxChannel - span + MinimumSpan);
         SetRange(first, first + span - 1);
     }
 
@@ -410,7 +410,7 @@ internal sealed class ActivityPanel : ContentView
 
     private void Zoom(double scale, double anchor)
     {
-        var span = Math.Clamp((int)Math.Round(Span * scale), MinimumSpan, 10000);
+        var span = Math.Clamp((int)Math.Round(Span * scale), MinimumSpan, VoiceProtocol.MaxChannel);
         SetRangeFromSpan((int)Math.Round(_first + (Span - span) * anchor), span);
     }
 
@@ -432,7 +432,7 @@ internal sealed class ActivityPanel : ContentView
         {
             var radius = Math.Max(MinimumSpan + 1, last - first);
             var zoomFirst = Math.Max(MinimumSpan, first - radius);
-            var zoomLast = Math.Min(10000, last + radius);
+            var zoomLast = Math.Min(VoiceProtocol.MaxChannel, last + radius);
             if (zoomLast - zoomFirst + 1 < Span)
             {
                 SetRange(zoomFirst, zoomLast);
