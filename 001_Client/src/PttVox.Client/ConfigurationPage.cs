@@ -81,7 +81,7 @@ internal sealed class ConfigurationPage : ContentPage
         audioSettings.Add(deviceSettings, 0, 1);
 
         _messagePanel = PttVoxTheme.Inset(_message, 12);
-        _messagePanel.Stroke = (Brush)PttVoxTheme.Amber.WithAlpha(0.45f);
+        _messagePanel.Stroke = PttVoxTheme.Amber.WithAlpha(0.45f);
         var content = new VerticalStackLayout { Spacing = 14, Padding = new Thickness(0, 0, 0, 16) };
         content.Children.Add(_messagePanel);
         content.Children.Add(CreateServerCard());

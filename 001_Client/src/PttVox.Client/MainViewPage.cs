@@ -358,8 +358,7 @@ internal sealed class MainViewPage : ContentPage
     private async Task OpenDiscoveryAsync()
     {
         _session.ReleaseTalk();
-        var page = new DiscoveryPage(_session);
-        await Navigation.PushAsync(page);
+        await Navigation.PushAsync(new DiscoveryPage(_session));
     }
 
     private async Task OpenConfigurationAsync()

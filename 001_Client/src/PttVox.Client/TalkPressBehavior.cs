@@ -1,5 +1,3 @@
-using PttVox.Contracts;
-
 namespace PttVox.Client;
 
 /// <summary>Makes pointer and Space-bar PTT remain exactly bounded while Windows keeps the button Pressed.</summary>

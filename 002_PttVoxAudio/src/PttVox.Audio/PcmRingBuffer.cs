@@ -15,8 +15,7 @@ public sealed class PcmRingBuffer
         {
             if (source.Length > buffer.Length)
             {
-                int retained = buffer.Length;
-                source = source[^retained..];
+                source = source[^buffer.Length..];
             }
 
             int overflow = Math.Max(0, count + source.Length - buffer.Length);

@@ -1,6 +1,4 @@
 using Concentus;
-using System.Buffers;
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Threading.Channels;
 
@@ -334,8 +332,7 @@ public sealed class VoiceAudio {
     private void UpdateReceiveMeter(PlaybackRun run, ReadOnlySpan<short> pcm) {
         long squareSum = 0;
         foreach (var sample in pcm) squareSum += sample * sample;
-        var normalized = (double)squareSum / (pcm.Length * 32768d
-                                              * 32768d);
+        var normalized = squareSum / (pcm.Length * 32768d * 32768d);
         var decibels = normalized > 0
             ? Math.Max(MinimumReceiveDecibels, 10 * Math.Log10(normalized))
             : MinimumReceiveDecibels;

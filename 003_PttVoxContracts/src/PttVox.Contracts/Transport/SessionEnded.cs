@@ -1,5 +1,4 @@
 using MessagePack;
-using PttVox.Contracts;
 
 namespace PttVox.Contracts;
 
