@@ -99,7 +99,7 @@ internal sealed class ActivityStore
                 return false;
             foreach (var row in rows)
             {
-                if (row == null || row.ChannelId is < 1 or > VoiceProtocol.MaxChannel ||
+                if (row == null || !VoiceProtocol.IsChannel(row.ChannelId) ||
                     row.Listeners is < 0 or > 65535 ||
                     row.Recent is < 0 or > 4 || !pending.Rows.TryAdd(row.ChannelId, row))
                 {

@@ -358,7 +358,7 @@ internal sealed class ActivityPanel : ContentView
 
     private async Task JoinSelectionAsync(int channel)
     {
-        if (_joinedListSelection || channel < 1 || channel > VoiceProtocol.MaxChannel)
+        if (_joinedListSelection || !VoiceProtocol.IsChannel(channel))
         {
             return;
         }
